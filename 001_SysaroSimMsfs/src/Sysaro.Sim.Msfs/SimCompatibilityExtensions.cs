@@ -1,0 +1,97 @@
+using Sysaro.Protocol.Models;
+using Sysaro.Protocol.Sim;
+using ProtocolSimSnapshot = Sysaro.Protocol.Sim.SimSnapshot;
+using ProtocolPositionPoint = Sysaro.Protocol.Models.PositionPoint;
+
+namespace Sysaro.Sim.Msfs;
+
+/// <summary>Converters from the adapter's sample shape to the protocol-backed compatibility surface.</summary>
+public static class SimSampleExtensions
+{
+    public static ProtocolSimSnapshot ToProtocolSnapshot(this SimSample sample)
+        => new(
+            TimestampUtc: sample.T,
+            OnGround: sample.OnGround ?? false,
+            GroundSpeedKt: sample.GroundSpeedKt ?? 0,
+            FuelWeightKg: sample.FuelTotalQuantityWeightKg,
+            Latitude: sample.Latitude,
+            Longitude: sample.Longitude,
+            VerticalSpeedFpm: sample.VerticalSpeedFpm,
+            TouchdownVsFpm: sample.TouchdownNormalVelocityFpm,
+            TouchdownG: sample.TouchdownG,
+            EngineRunning: sample.EngineRunning,
+            PushbackActive: sample.PushbackActive,
+            Paused: sample.Paused || (sample.SimulationRate ?? 1) > 1,
+            Slew: sample.Slew,
+            Crashed: sample.Crashed,
+            FastSamples: sample.FastSamples,
+            GearPct: sample.GearPct,
+            FlapsPct: sample.FlapsPct,
+            FlapsIdx: sample.FlapsIdx,
+            SpoilersPct: sample.SpoilersPct,
+            LightLanding: sample.LightLanding,
+            LightStrobe: sample.LightStrobe,
+            LightBeacon: sample.LightBeacon,
+            LightNav: sample.LightNav,
+            LightTaxi: sample.LightTaxi,
+            LightLogo: sample.LightLogo,
+            Autopilot: sample.Autopilot,
+            EnginesRunning: sample.EnginesRunning,
+            ParkingBrake: sample.ParkingBrake,
+            Xpdr: sample.Xpdr,
+            Stall: sample.Stall,
+            Overspeed: sample.Overspeed,
+            Reversers: sample.Reversers,
+            SimulationRate: sample.SimulationRate);
+
+    public static ProtocolPositionPoint ToPositionPoint(this SimSample sample)
+        => new(
+            T: sample.T,
+            Latitude: sample.Latitude!.Value,
+            Longitude: sample.Longitude!.Value,
+            AltitudeFt: sample.AltitudeFt!.Value,
+            GroundSpeedKt: sample.GroundSpeedKt!.Value,
+            HeadingTrue: sample.HeadingTrue,
+            VerticalSpeedFpm: sample.VerticalSpeedFpm,
+            OnGround: sample.OnGround,
+            FuelWeightKg: sample.FuelTotalQuantityWeightKg,
+            IndicatedAirspeedKt: sample.IndicatedAirspeedKt,
+            PressureAltitudeFt: sample.PressureAltitudeFt,
+            AltitudeAglFt: sample.AltitudeAboveGroundMinusCgFt,
+            PitchDeg: sample.PitchDeg,
+            BankDeg: sample.BankDeg,
+            GearPct: sample.GearPct,
+            FlapsPct: sample.FlapsPct,
+            FlapsIdx: sample.FlapsIdx,
+            SpoilersPct: sample.SpoilersPct,
+            LightLanding: sample.LightLanding,
+            LightStrobe: sample.LightStrobe,
+            LightBeacon: sample.LightBeacon,
+            LightNav: sample.LightNav,
+            LightTaxi: sample.LightTaxi,
+            LightLogo: sample.LightLogo,
+            Autopilot: sample.Autopilot,
+            EnginesRunning: sample.EnginesRunning,
+            ParkingBrake: sample.ParkingBrake,
+            OnRunway: sample.OnRunway,
+            Xpdr: sample.Xpdr,
+            Stall: sample.Stall,
+            Overspeed: sample.Overspeed,
+            Reversers: sample.Reversers,
+            TouchdownG: sample.TouchdownG,
+            WindKt: sample.WindKt,
+            WindDirDeg: sample.WindDirDeg,
+            QnhMb: sample.QnhMb,
+            SeaLevelMb: sample.SeaLevelMb,
+            VisibilityM: sample.VisibilityM,
+            Precip: sample.Precip,
+            SurfaceCondition: sample.SurfaceCondition,
+            TotalWeightKg: sample.TotalWeightKg,
+            FuelFlowKgH: sample.FuelFlowKgH,
+            IlsActive: sample.IlsActive,
+            NavGsi: sample.NavGsi,
+            NavCdi: sample.NavCdi,
+            FlapsMax: sample.FlapsMax,
+            Squawk: sample.Squawk,
+            ThrottlePct: sample.ThrottlePct);
+}
