@@ -1,5 +1,3 @@
-using Sysaro.Core.SimState;
-
 namespace Sysaro.Sim.Msfs.SimConnect;
 
 /// <summary>
