@@ -6,11 +6,7 @@ using Xunit;
 
 namespace Sysaro.Tests;
 
-/// <summary>Tests that point SIMCONNECT_FEED, a process-wide setting, at their own feed file.</summary>
-[CollectionDefinition("SimConnect feed", DisableParallelization = true)]
-public class SimConnectFeedCollection;
-
-[Collection("SimConnect feed")]
+[Collection("Process environment")]
 public class SimTests : IDisposable
 {
     public const string ParkedLine = """
