@@ -22,6 +22,22 @@ namespace Sysaro.App;
 
 public partial class App : System.Windows.Application
 {
+    /// <summary>A link for a running instance is handed to it; otherwise this one starts, and opens later links too.</summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        var link = e.Args.FirstOrDefault(arg => arg.StartsWith("sysaro://", StringComparison.OrdinalIgnoreCase));
+        if (link is not null && DeepLink.Send(link))
+        {
+            StartupUri = null;
+            Shutdown();
+            return;
+        }
+
+        DeepLink.Pending = link;
+        DeepLink.Register();
+        DeepLink.Listen(message => Dispatcher.InvokeAsync(() => (MainWindow as MainWindow)?.OpenLink(message)));
+        base.OnStartup(e);
+    }
 }
 
 /// <summary>Watches the simulator and reports the flight while this app is running.</summary>
