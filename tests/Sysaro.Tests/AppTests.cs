@@ -125,6 +125,37 @@ public class AppTests : IDisposable
     }
 
     [Fact]
+    public async Task Window_messages_reach_the_windows_callbacks()
+    {
+        var calls = new List<string>();
+        var host = new BridgeHost(new TestTransport(), new AppSettings(), new TestTokenStore(null), new HttpClient(),
+            show => calls.Add($"overlay {show}"), () => calls.Add("fullscreen"), () => calls.Add("exit"));
+
+        string[] messages = ["""{"type":"overlay","show":false}""", """{"type":"fullscreen"}""", """{"type":"exit"}"""];
+        foreach (var message in messages)
+        {
+            await host.DispatchAsync(message, default);
+        }
+
+        Assert.Equal(["overlay False", "fullscreen", "exit"], calls);
+        Assert.False(AppSettingsStore.Load().ShowSimOverlay);
+    }
+
+    [Fact]
+    public async Task Recheck_and_update_tell_the_page_the_simulators_state()
+    {
+        var (host, transport, _) = Bridge(new TestHandler((_, _) => throw new InvalidOperationException()));
+        await host.DispatchAsync("""{"type":"update","kind":"sim"}""", default);
+        SimTests.UseFeed(_dir, SimTests.ParkedLine);
+        await host.DispatchAsync("""{"type":"recheckSim"}""", default);
+        Environment.SetEnvironmentVariable("SIMCONNECT_FEED", null);
+        await host.DispatchAsync("""{"type":"recheckSim"}""", default);
+
+        Assert.Equal(["sim unknown ", "sim connected Airbus A320neo", "sim disconnected "],
+            transport.Sent.Select(m => $"{Of(m, "type")} {Of(m, "state.status")} {Of(m, "state.aircraftTitle")}"));
+    }
+
+    [Fact]
     public async Task AppSettingsStore_saves_loads_and_lets_the_environment_win()
     {
         await AppSettingsStore.SaveAsync(new AppSettings { BaseUrl = " http://server.test/ ", OverlayX = 40 });
