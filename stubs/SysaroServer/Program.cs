@@ -106,7 +106,7 @@ api.MapPost("/flights/{id}/positions", (HttpContext context, string id, Position
             flight.Positions.Add(point);
         }
 
-        return Results.Json(new PositionsResponse(request.Points.Count - rejected.Count, rejected, Verdict(flight).Flags));
+        return Results.Json(new PositionsResponse(request.Points.Count - rejected.Count, rejected, Flags(flight)));
     }
 });
 
@@ -121,7 +121,7 @@ api.MapPost("/flights/{id}/events", (HttpContext context, string id, EventsReque
         }
 
         flight.Events.AddRange(request.Events);
-        return Results.Json(new EventsResponse(request.Events.Count, [], Verdict(flight).Flags));
+        return Results.Json(new EventsResponse(request.Events.Count, [], Flags(flight)));
     }
 });
 
@@ -279,15 +279,17 @@ StoredFlight? FlightOf(HttpContext context, string id)
 IEnumerable<StoredBooking> OpenBookings(Pilot pilot)
     => state.Bookings.Where(b => b.Owner == pilot.PilotId && b.Booking.Status == "open");
 
+static Dictionary<string, int> Flags(StoredFlight flight) => flight.Events
+    .Where(e => e.Type is "pause" or "slew" or "crash" or "refuel" or "sim_rate" or "overspeed" or "stall")
+    .GroupBy(e => e.Type)
+    .ToDictionary(g => g.Key, g => g.Count());
+
 static FlightVerdict Verdict(StoredFlight flight)
 {
     var positions = flight.Positions.OrderBy(p => p.T).ToList();
     var takeoff = flight.Events.FirstOrDefault(e => e.Type == "takeoff");
     var touchdown = flight.Events.LastOrDefault(e => e.Type == "touchdown");
-    var flags = flight.Events
-        .Where(e => e.Type is "pause" or "slew" or "crash" or "refuel" or "sim_rate" or "overspeed" or "stall")
-        .GroupBy(e => e.Type)
-        .ToDictionary(g => g.Key, g => g.Count());
+    var flags = Flags(flight);
     var hardFlags = flags.Keys.Where(k => k is "slew" or "crash").ToList();
     var distance = positions.Zip(positions.Skip(1)).Sum(pair => ReplayFlightSimulator.GreatCircleNm(pair.First.Lat, pair.First.Lon, pair.Second.Lat, pair.Second.Lon));
     var summary = new FlightSummary(
