@@ -111,7 +111,7 @@ public class AppTests : IDisposable
     [Fact]
     public async Task Failing_calls_answer_an_error_and_unknown_types_are_ignored()
     {
-        var handler = new TestHandler((_, _) => throw new InvalidOperationException());
+        var handler = new TestHandler((_, _) => throw new InvalidOperationException("No server"));
         var (host, transport, _) = Bridge(handler, token: null);
 
         await host.DispatchAsync("""{"type":"shout"}""", default);
@@ -122,6 +122,9 @@ public class AppTests : IDisposable
         Assert.Equal("hoppie False That is not a callsign (letters and digits, 2 to 7).", $"{Of(transport.Sent[0], "type")} {Of(transport.Sent[0], "ok")} {Of(transport.Sent[0], "message")}");
         Assert.Equal("error This API call requires a token.", $"{Of(transport.Sent[1], "type")} {Of(transport.Sent[1], "message")}");
         Assert.Empty(handler.Sent);
+
+        await host.DispatchAsync("""{"type":"api","id":"9","path":"/api/client/hello"}""", default);
+        Assert.Equal(["apiResult", "9", "0", "No server"], new[] { "type", "id", "status", "body.error" }.Select(p => Of(transport.Sent[2], p)));
     }
 
     [Fact]

@@ -93,20 +93,32 @@ public sealed class BridgeHost : IBridgeHost
 
     public async Task HandleApiAsync(string id, string method, string path, JsonElement? body, CancellationToken cancellationToken)
     {
-        var token = await TokenAsync(cancellationToken);
-        using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(path, UriKind.Relative));
-        request.Headers.TryAddWithoutValidation("X-Client-Version", ProtocolDefaults.ClientVersion);
-        if (token is not null)
+        HttpResponseMessage response;
+        try
         {
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            var token = await TokenAsync(cancellationToken);
+            using var request = new HttpRequestMessage(new HttpMethod(method), new Uri(path, UriKind.Relative));
+            request.Headers.TryAddWithoutValidation("X-Client-Version", ProtocolDefaults.ClientVersion);
+            if (token is not null)
+            {
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            }
+
+            if (body is { } content)
+            {
+                request.Content = new StringContent(content.GetRawText(), Encoding.UTF8, "application/json");
+            }
+
+            response = await _http.SendAsync(request, cancellationToken);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            // No answer from the server: the page still gets one for this id.
+            await SendApiResultAsync(id, 0, new ErrorResponse(exception.Message), cancellationToken);
+            return;
         }
 
-        if (body is { } content)
-        {
-            request.Content = new StringContent(content.GetRawText(), Encoding.UTF8, "application/json");
-        }
-
-        using var response = await _http.SendAsync(request, cancellationToken);
+        using var _ = response;
         var text = await response.Content.ReadAsStringAsync(cancellationToken);
         JsonElement? json;
         try
