@@ -63,6 +63,7 @@ public sealed class SimConnect : IDisposable
     private readonly List<(Enum Request, Enum Definition)> _requests = [];
     private readonly Dictionary<string, Enum> _systemEvents = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _unrecognized = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, uint> _toldEvents = new(StringComparer.OrdinalIgnoreCase);
     private uint _lastSentPacketId;
     private int _next;
     private long? _lastDeliveredMs;
@@ -109,7 +110,8 @@ public sealed class SimConnect : IDisposable
 
     public uint GetLastSentPacketID() => _lastSentPacketId;
 
-    /// <summary>Delivers the next feed line once a second has passed since the last; the last line repeats.</summary>
+    /// <summary>Delivers the next feed line once a second has passed since the last; the last line repeats.
+    /// A system event is told as the simulator tells it: its first state, then only each change.</summary>
     public void ReceiveMessage()
     {
         var nowMs = Environment.TickCount64;
@@ -153,8 +155,10 @@ public sealed class SimConnect : IDisposable
 
         foreach (var (name, eventId) in _systemEvents)
         {
-            if (line.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Number)
+            if (line.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Number
+                && (!_toldEvents.TryGetValue(name, out var told) || told != (uint)value.GetDouble()))
             {
+                _toldEvents[name] = (uint)value.GetDouble();
                 OnRecvEvent?.Invoke(this, new SIMCONNECT_RECV_EVENT { uEventID = Convert.ToUInt32(eventId), dwData = (uint)value.GetDouble() });
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for the airline's server and for the Hoppie ACARS network's connect address: the routes that
 // SysaroApiClient and HoppieClient call, every body one of Sysaro.Protocol's own records, everything kept in memory.
+// Every other GET answers page.html, a plain page that posts each message of the program's bridge.
 // Start: dotnet run --project stubs/SysaroServer -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -198,10 +199,14 @@ api.MapGet("/qnh/{icao}", (string icao) =>
 {
     lock (state)
     {
+        // The pressure reported at the airport: a departure's first, an arrival's last; the newest of those.
         var qnh = state.Flights
-            .Where(f => string.Equals(f.Request.Dep, icao, StringComparison.OrdinalIgnoreCase) || string.Equals(f.Request.Arr, icao, StringComparison.OrdinalIgnoreCase))
-            .SelectMany(f => f.Positions)
-            .Where(p => p.SeaLevelMb is not null)
+            .SelectMany(f => new[]
+            {
+                string.Equals(f.Request.Dep, icao, StringComparison.OrdinalIgnoreCase) ? f.Positions.Where(p => p.SeaLevelMb is not null).MinBy(p => p.T) : null,
+                string.Equals(f.Request.Arr, icao, StringComparison.OrdinalIgnoreCase) ? f.Positions.Where(p => p.SeaLevelMb is not null).MaxBy(p => p.T) : null,
+            })
+            .OfType<PositionPoint>()
             .MaxBy(p => p.T)?.SeaLevelMb;
         return Results.Json(new QnhResponse(icao.ToUpperInvariant(), qnh));
     }
@@ -261,6 +266,10 @@ app.MapPost("/acars/system/connect.html", async (HttpRequest request) =>
         : form["type"] == "ping" || form["type"] == "telex" ? Results.Text("ok")
         : Results.Text("error {unknown type}");
 }).DisableAntiforgery();
+
+// Any other address is one of the airline's pages: the stand-in's page, with a button for each message of the bridge.
+var page = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "page.html"));
+app.MapGet("/{**path}", () => Results.Content(page, "text/html"));
 
 app.Run();
 
