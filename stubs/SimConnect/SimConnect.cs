@@ -155,11 +155,16 @@ public sealed class SimConnect : IDisposable
 
         foreach (var (name, eventId) in _systemEvents)
         {
-            if (line.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.Number
-                && (!_toldEvents.TryGetValue(name, out var told) || told != (uint)value.GetDouble()))
+            if (!line.TryGetValue(name, out var value) || value.ValueKind != JsonValueKind.Number)
             {
-                _toldEvents[name] = (uint)value.GetDouble();
-                OnRecvEvent?.Invoke(this, new SIMCONNECT_RECV_EVENT { uEventID = Convert.ToUInt32(eventId), dwData = (uint)value.GetDouble() });
+                continue;
+            }
+
+            var state = (uint)value.GetDouble();
+            if (!_toldEvents.TryGetValue(name, out var told) || told != state)
+            {
+                _toldEvents[name] = state;
+                OnRecvEvent?.Invoke(this, new SIMCONNECT_RECV_EVENT { uEventID = Convert.ToUInt32(eventId), dwData = state });
             }
         }
     }
