@@ -1,6 +1,6 @@
 // Stand-in for the airline's server and for the Hoppie ACARS network's connect address: the routes that
 // SysaroApiClient and HoppieClient call, every body one of Sysaro.Protocol's own records, everything kept in memory.
-// Every other GET answers page.html, a plain page that posts each message of the program's bridge.
+// Every other GET outside /api/ answers page.html, a plain page that posts each message of the program's bridge.
 // Start: dotnet run --project stubs/SysaroServer -- --urls http://127.0.0.1:5080
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -267,9 +267,11 @@ app.MapPost("/acars/system/connect.html", async (HttpRequest request) =>
         : Results.Text("error {unknown type}");
 }).DisableAntiforgery();
 
-// Any other address is one of the airline's pages: the stand-in's page, with a button for each message of the bridge.
+// Any other address outside /api/ is one of the airline's pages: the stand-in's page, with a button for each message
+// of the bridge. An /api/ address the API lacks answers 404, or 405 where its route is another method's.
 var page = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "page.html"));
-app.MapGet("/{**path}", () => Results.Content(page, "text/html"));
+app.Use((context, next) => context.GetEndpoint() is null && HttpMethods.IsGet(context.Request.Method) && !context.Request.Path.StartsWithSegments("/api")
+    ? Results.Content(page, "text/html").ExecuteAsync(context) : next(context));
 
 app.Run();
 
