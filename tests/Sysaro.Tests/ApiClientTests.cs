@@ -168,5 +168,9 @@ public class ApiClientTests
         Assert.Equal(HttpStatusCode.ServiceUnavailable, failed.StatusCode);
         Assert.Equal([TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1.5)], delays);
         Assert.Equal(5, handler.Sent.Count);
+
+        var post = await policy.SendAsync(() => new HttpRequestMessage(HttpMethod.Post, "/x"), client, CancellationToken.None);
+        Assert.Equal(HttpStatusCode.ServiceUnavailable, post.StatusCode);
+        Assert.Equal(6, handler.Sent.Count);
     }
 }

@@ -121,12 +121,12 @@ public sealed class FlightEventDetector
                     ("idx", snapshot.FlapsIdx))));
         }
 
-        if (previous.LightLanding != snapshot.LightLanding
-            || previous.LightStrobe != snapshot.LightStrobe
-            || previous.LightBeacon != snapshot.LightBeacon
-            || previous.LightNav != snapshot.LightNav
-            || previous.LightTaxi != snapshot.LightTaxi
-            || previous.LightLogo != snapshot.LightLogo)
+        if (Changed(previous.LightLanding, snapshot.LightLanding)
+            || Changed(previous.LightStrobe, snapshot.LightStrobe)
+            || Changed(previous.LightBeacon, snapshot.LightBeacon)
+            || Changed(previous.LightNav, snapshot.LightNav)
+            || Changed(previous.LightTaxi, snapshot.LightTaxi)
+            || Changed(previous.LightLogo, snapshot.LightLogo))
         {
             events.Add(new FlightEvent(
                 snapshot.T,

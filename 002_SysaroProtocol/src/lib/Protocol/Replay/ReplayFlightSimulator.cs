@@ -35,6 +35,7 @@ public static class ReplayFlightSimulator
         var points = new List<PositionPoint>(); var events = new List<FlightEvent>(); var bad = mistakes is null ? new HashSet<string>() : new HashSet<string>(mistakes, StringComparer.OrdinalIgnoreCase);
         double climbNm = Math.Min(90, total * 0.35), descentNm = 12;
         double bearingToArr = arrRunway?.Hdg ?? Bearing(depLat, depLon, arrLat, arrLon);
+        double depHdg = depRunway?.Hdg ?? Bearing(depLat, depLon, arrLat, arrLon);
         long t = startT; double fuel = fuelKgStart; double flown = 0; bool onGround = true, onRunway = false;
         int engines = 0;
         double gear = 100, flaps = 0, spoilers = 0;
@@ -71,7 +72,7 @@ public static class ReplayFlightSimulator
         for (int i = 0; i < 30; i += 5)
         {
             double gsRoll = Math.Min(150, (double)30 * (i / 5 + 1));
-            fuel -= 20; AddPoint(t, depLat, depLon, 0, gsRoll, gsRoll, 0, bearingToArr);
+            fuel -= 20; AddPoint(t, depLat, depLon, 0, gsRoll, gsRoll, 0, depHdg);
             t += 5000;
         }
         onGround = false; onRunway = false;
@@ -170,7 +171,7 @@ public static class ReplayFlightSimulator
             for (int i = 0; i < seconds; i += 5)
             {
                 fuel -= 2;
-                AddPoint(t, depLat, depLon, 0, gs, gs, 0, bearingToArr);
+                AddPoint(t, depLat, depLon, 0, gs, gs, 0, depHdg);
                 t += 5000;
             }
         }

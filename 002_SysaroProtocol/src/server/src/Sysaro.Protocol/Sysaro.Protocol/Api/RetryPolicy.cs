@@ -30,8 +30,9 @@ public sealed class RetryPolicy
     {
         for (var attempt = 1; ; attempt++)
         {
-            var response = await client.SendAsync(requestFactory(), cancellationToken).ConfigureAwait(false);
-            if (!ShouldRetry(response.StatusCode) || attempt >= _maxAttempts)
+            var request = requestFactory();
+            var response = await client.SendAsync(request, cancellationToken).ConfigureAwait(false);
+            if (!ShouldRetry(response.StatusCode, request.Method) || attempt >= _maxAttempts)
             {
                 return response;
             }
@@ -48,8 +49,9 @@ public sealed class RetryPolicy
         return TimeSpan.FromMilliseconds(Math.Min(_initialDelay.TotalMilliseconds * multiplier, _maxDelay.TotalMilliseconds));
     }
 
-    private static bool ShouldRetry(HttpStatusCode statusCode)
+    /// <summary>A 5xx may come after the server stored a POST, so only a 429 sends a POST again.</summary>
+    private static bool ShouldRetry(HttpStatusCode statusCode, HttpMethod method)
     {
-        return statusCode == HttpStatusCode.TooManyRequests || (int)statusCode >= 500;
+        return statusCode == HttpStatusCode.TooManyRequests || ((int)statusCode >= 500 && method != HttpMethod.Post);
     }
 }
