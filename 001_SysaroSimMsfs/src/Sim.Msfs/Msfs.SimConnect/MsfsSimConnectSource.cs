@@ -10,6 +10,7 @@ public sealed partial class MsfsSimConnectSource : ISimSource, IAsyncDisposable
     private readonly nint _windowHandle;
     private readonly uint _windowMessage;
     private readonly EventWaitHandle? _eventHandle;
+    private bool _ownsEventHandle;
     private readonly TimeSpan _pollInterval;
     private Microsoft.FlightSimulator.SimConnect.SimConnect? _simConnect;
     private bool _pausedFromSystemEvent;
@@ -37,7 +38,7 @@ public sealed partial class MsfsSimConnectSource : ISimSource, IAsyncDisposable
             IntPtr.Zero,
             0,
             pollInterval,
-            new EventWaitHandle(false, EventResetMode.AutoReset));
+            new EventWaitHandle(false, EventResetMode.AutoReset)) { _ownsEventHandle = true };
 
     public string Name => "msfs-simconnect";
     public event EventHandler<SimConnectExceptionInfo>? ExceptionReceived;
@@ -62,6 +63,11 @@ public sealed partial class MsfsSimConnectSource : ISimSource, IAsyncDisposable
     {
         _simConnect?.Dispose();
         _simConnect = null;
+        if (_ownsEventHandle)
+        {
+            _eventHandle?.Dispose();
+        }
+
         return ValueTask.CompletedTask;
     }
 
