@@ -222,11 +222,12 @@ public class AppTests : IDisposable
         Assert.Equal((false, "That is too many messages in a minute. Please wait a little."), await hoppie.TelexAsync("x", "SYS", "EDDF", "hi"));
     }
 
-    private static TestHandler FlightServer() => new((request, _) => TestHandler.Json(request.RequestUri!.AbsolutePath switch
+    private static TestHandler FlightServer(int failedEnds = 0) => new((request, _) => TestHandler.Json(request.RequestUri!.AbsolutePath switch
     {
         "/api/client/flights/start" => """{"flightId":"f1","suggestedPositionSeconds":5}""",
         var p when p.EndsWith("/positions") => """{"accepted":1,"rejected":[],"flags":{}}""",
         var p when p.EndsWith("/events") => """{"accepted":1}""",
+        var p when p.EndsWith("/end") && failedEnds-- > 0 => throw new HttpRequestException("No server"),
         _ => """{"flight":{"id":"f1","status":"completed","valid":true,"flags":{},"hardFlags":[],"summary":{"landingFpm":-180}}}""",
     }));
 
@@ -252,13 +253,15 @@ public class AppTests : IDisposable
     public async Task AppFlightReporter_reports_the_simulators_flight_and_ends_it()
     {
         SimTests.UseFeed(_dir, SimTests.ParkedLine);
-        var handler = FlightServer();
+        var handler = FlightServer(failedEnds: 1);
         await using var reporter = new AppFlightReporter(new SysaroApiClient(handler.Client(), "tok"), "http://sysaro.test");
         var statuses = new List<AppFlightStatus>();
         reporter.StatusChanged += (_, status) => { lock (statuses) statuses.Add(status); };
 
         Assert.Equal("f1", (await reporter.StartAsync(new StartFlightRequest("msfs"))).FlightId);
         await WaitForAsync(handler, "/events");
+        await Assert.ThrowsAsync<HttpRequestException>(() => reporter.EndAsync("completed", reason: "done"));
+        Assert.Equal("f1", reporter.FlightId);
         var ended = await reporter.EndAsync("completed", reason: "done");
 
         Assert.Equal(-180, ended!.Flight.Summary.LandingFpm);

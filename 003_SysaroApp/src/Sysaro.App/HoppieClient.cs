@@ -10,7 +10,7 @@ public sealed class HoppieClient
 {
     /// <summary>The network's connect address; <c>SYSARO_HOPPIE_BASE</c> overrides it.</summary>
     public static readonly string Base =
-        Environment.GetEnvironmentVariable("SYSARO_HOPPIE_BASE") ?? "http://www.hoppie.nl/acars/system/connect.html";
+        Environment.GetEnvironmentVariable("SYSARO_HOPPIE_BASE") ?? "https://www.hoppie.nl/acars/system/connect.html";
 
     /// <summary>The longest text <see cref="Clean"/> lets through.</summary>
     public const int MaxLength = 220;

@@ -96,6 +96,7 @@ public sealed class AppFlightReporter : IAsyncDisposable
         _beaconOffSinceT = null;
         _completed = false;
         _crashed = false;
+        EmergencyDeclared = false;
         var started = await _api.StartFlightAsync(request, cancellationToken);
         _flightId = started.FlightId;
         var root = QueueRoot(_baseUrl, started.FlightId);
@@ -104,7 +105,13 @@ public sealed class AppFlightReporter : IAsyncDisposable
         _reporter = new QueuedFlightReporter(_api, started.FlightId, positions, events);
         OpenLog(started.FlightId);
 
+        _stop?.Dispose();
         _stop = new CancellationTokenSource();
+        if (_source is not null)
+        {
+            await _source.DisposeAsync();
+        }
+
         _source = _sourceFactory();
         _runTask = Task.Run(() => RunAsync(root, _stop.Token), CancellationToken.None);
         Publish("started", null, started.FlightId);
@@ -168,7 +175,18 @@ public sealed class AppFlightReporter : IAsyncDisposable
             Publish("some positions could not be sent: " + exception.Message, true, flightId);
         }
 
-        var ended = await _api.EndFlightAsync(flightId, status, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), cancellationToken, reason);
+        EndFlightResponse ended;
+        try
+        {
+            ended = await _api.EndFlightAsync(flightId, status, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), cancellationToken, reason);
+        }
+        catch
+        {
+            // Not ended on the server: the flight stays open for another try.
+            _flightId = flightId;
+            throw;
+        }
+
         Publish("ended", null, flightId, ended.Flight.Flags, ended.Flight.Summary?.Rating);
         return ended;
     }
@@ -176,6 +194,12 @@ public sealed class AppFlightReporter : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         _stop?.Cancel();
+        if (_runTask is not null)
+        {
+            await _runTask;
+        }
+
+        CloseLog();
         if (_source is not null)
         {
             await _source.DisposeAsync();

@@ -14,6 +14,7 @@ public partial class MainWindow : Window
     private WindowStyle _windowedStyle;
     private WindowState _windowedState;
     private bool _fullscreen;
+    private bool _released;
 
     public MainWindow()
     {
@@ -51,12 +52,16 @@ public partial class MainWindow : Window
         SetOverlay(_settings.ShowSimOverlay);
     }
 
+    /// <summary>The window stays until the reporter has let go of the flight, then closes.</summary>
     private async void OnClosing(object? sender, CancelEventArgs e)
     {
         _overlay?.Close();
-        if (_host?.Reporter is { } reporter)
+        if (!_released && _host?.Reporter is { } reporter)
         {
+            e.Cancel = true;
             await reporter.DisposeAsync();
+            _released = true;
+            _ = Dispatcher.InvokeAsync(Close);
         }
     }
 
