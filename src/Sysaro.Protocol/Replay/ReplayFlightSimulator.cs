@@ -71,7 +71,7 @@ public static class ReplayFlightSimulator
         // Takeoff roll
         for (int i = 0; i < 30; i += 5)
         {
-            double gsRoll = Math.Min(150, (double)30 * (i / 5 + 1));
+            double gsRoll = Math.Min(150, 30 * (i / 5 + 1));
             fuel -= 20; AddPoint(t, depLat, depLon, 0, gsRoll, gsRoll, 0, depHdg);
             t += 5000;
         }
@@ -88,14 +88,14 @@ public static class ReplayFlightSimulator
             double target = Math.Max(0, Math.Min(35000, Math.Min(clb, desc)));
             if (flown < 0.5) target = Math.Max(target, 50 + flown * 600);
             bool phaseClimb = desc > clb && flown < total / 2;
-            double finalTarget = 1.3 * vs0 + 5, exitTarget = target > 10000 ? 280 : 250;
-            if (phaseClimb && target < 1500) exitTarget = 170 + target / 1500 * 80;
-            if (!phaseClimb && remaining <= 20) exitTarget = remaining > descentNm ? Lerp(250, 185, (20 - remaining) / (20 - descentNm)) : remaining > 4.5 ? Lerp(185, finalTarget, (descentNm - remaining) / (descentNm - 4.5)) : finalTarget;
-            if (!phaseClimb && bad.Contains("unstable") && remaining <= 6) exitTarget = finalTarget + 28;
+            double finalTarget = 1.3 * vs0 + 5, iasTarget = target > 10000 ? 280 : 250;
+            if (phaseClimb && target < 1500) iasTarget = 170 + target / 1500 * 80;
+            if (!phaseClimb && remaining <= 20) iasTarget = remaining > descentNm ? Lerp(250, 185, (20 - remaining) / (20 - descentNm)) : remaining > 4.5 ? Lerp(185, finalTarget, (descentNm - remaining) / (descentNm - 4.5)) : finalTarget;
+            if (!phaseClimb && bad.Contains("unstable") && remaining <= 6) iasTarget = finalTarget + 28;
             bool? overspeed = null;
             if (bad.Contains("fast") && target > 4000 && target < 7000 && phaseClimb)
             {
-                exitTarget = 285; overspeed = true;
+                iasTarget = 285; overspeed = true;
                 OnceAt("overspeed-on", () => { Event("overspeed", new Dictionary<string, object?> { ["active"] = true }); });
             }
             else if (done.Contains("overspeed-on"))
@@ -103,12 +103,12 @@ public static class ReplayFlightSimulator
                 overspeed = false;
                 OnceAt("overspeed-off", () => { Event("overspeed", new Dictionary<string, object?> { ["active"] = false }); });
             }
-            double speedKt = exitTarget + target * 0.004;
+            double speedKt = iasTarget + target * 0.004;
             int interval = target < 2500 ? 2 : 10;
-            double gs = speedKt * interval / 3600;
+            double stepNm = speedKt * interval / 3600;
             double lastAlt = points.Count == 0 ? 0 : points[^1].AltFt;
             double reportedVs = points.Count == 0 ? 1500 : (target - lastAlt) / interval * 60;
-            flown = Math.Min(total, flown + gs);
+            flown = Math.Min(total, flown + stepNm);
             var (lat, lon) = Midpoint(depLat, depLon, arrLat, arrLon, flown / total);
             t += interval * 1000; fuel -= (target > 20000 ? 0.7 : 1.1) * interval;
             if (phaseClimb && target > 5000) qnh = 1013.25; else if (!phaseClimb && target < 9000) qnh = localQnh;
@@ -127,10 +127,10 @@ public static class ReplayFlightSimulator
                 if (target > 10000) OnceAt("ll-off", () => { if (!bad.Contains("lights")) { landing = false; Lights(); } });
                 if (target > 3000) OnceAt("flaps-up", () => { flaps = 0; Event("flaps", new Dictionary<string, object?> { ["pct"] = flaps, ["idx"] = 0 }); });
             }
-            if (cheat == "teleport" && flown > total * 0.4 && flown < total * 0.4 + gs * 1.01) flown = total * 0.7;   // big along-track jump
-            if (cheat == "fuel" && flown > total * 0.5 && flown < total * 0.5 + gs * 1.01) fuel += 3000;          // flat fuel jump
-            if (cheat == "slew" && flown > total * 0.3 && flown < total * 0.3 + gs * 1.01) Event("slew");
-            AddPoint(t, lat, lon, target, speedKt, exitTarget, (!phaseClimb && target < 60) ? -180 : reportedVs, bearingToArr, bank: !phaseClimb && remaining < 10 ? 2 : 1, overspeed: overspeed);
+            if (cheat == "teleport" && flown > total * 0.4 && flown < total * 0.4 + stepNm * 1.01) flown = total * 0.7;   // big along-track jump
+            if (cheat == "fuel" && flown > total * 0.5 && flown < total * 0.5 + stepNm * 1.01) fuel += 3000;          // flat fuel jump
+            if (cheat == "slew" && flown > total * 0.3 && flown < total * 0.3 + stepNm * 1.01) Event("slew");
+            AddPoint(t, lat, lon, target, speedKt, iasTarget, (!phaseClimb && target < 60) ? -180 : reportedVs, bearingToArr, bank: !phaseClimb && remaining < 10 ? 2 : 1, overspeed: overspeed);
         }
 
         // ===== ARRIVAL =====
@@ -187,9 +187,9 @@ public static class ReplayFlightSimulator
         if (runway != null && !mistakes.Contains("long") && !mistakes.Contains("short"))
         {
             const double touchdownMeters = 450;
-            double longitudinalMeters = mistakes.Contains("offcenter") ? 55 : 0;
+            double lateralMeters = mistakes.Contains("offcenter") ? 55 : 0;
             var touch = OffsetMeters(lat, lon, bearing, touchdownMeters);
-            return longitudinalMeters == 0 ? touch : OffsetMeters(touch.Latitude, touch.Longitude, bearing + 90, longitudinalMeters);
+            return lateralMeters == 0 ? touch : OffsetMeters(touch.Latitude, touch.Longitude, bearing + 90, lateralMeters);
         }
 
         double longNm = mistakes.Contains("long") ? 1 : mistakes.Contains("short") ? -0.05 : 0.25;
@@ -206,22 +206,22 @@ public static class ReplayFlightSimulator
         double angularDistance = distanceNm / EarthRadiusNm;
         double bearingRadians = Rad(bearing);
         double latRadians = Rad(lat), lonRadians = Rad(lon);
-        double sinLat = Math.Asin(Math.Sin(latRadians) * Math.Cos(angularDistance)
+        double latOut = Math.Asin(Math.Sin(latRadians) * Math.Cos(angularDistance)
             + Math.Cos(latRadians) * Math.Sin(angularDistance) * Math.Cos(bearingRadians));
         double lonOut = lonRadians + Math.Atan2(Math.Sin(bearingRadians) * Math.Sin(angularDistance)
-            * Math.Cos(latRadians), Math.Cos(angularDistance) - Math.Sin(latRadians) * Math.Sin(sinLat));
-        return (Deg(sinLat), Deg(lonOut));
+            * Math.Cos(latRadians), Math.Cos(angularDistance) - Math.Sin(latRadians) * Math.Sin(latOut));
+        return (Deg(latOut), Deg(lonOut));
     }
 
     private static double Lerp(double a, double b, double f) => a + (b - a) * Math.Max(0, Math.Min(1, f));
     public static double GreatCircleNm(double latA, double lonA, double latB, double lonB)
     {
         double a = Math.Pow(Math.Sin(Rad(latB - latA) / 2), 2) + Math.Cos(Rad(latA)) * Math.Cos(Rad(latB)) * Math.Pow(Math.Sin(Rad(lonB - lonA) / 2), 2);
-        return 2 * 3440.065 * Math.Asin(Math.Sqrt(a));
+        return 2 * EarthRadiusNm * Math.Asin(Math.Sqrt(a));
     }
     private static (double Latitude, double Longitude) Midpoint(double latA, double lonA, double latB, double lonB, double fraction)
     {
-        double delta = GreatCircleNm(latA, lonA, latB, lonB) / 3440.065;
+        double delta = GreatCircleNm(latA, lonA, latB, lonB) / EarthRadiusNm;
         double wa = Math.Sin((1 - fraction) * delta) / Math.Sin(delta), wb = Math.Sin(fraction * delta) / Math.Sin(delta);
         double x = wa * Math.Cos(Rad(latA)) * Math.Cos(Rad(lonA)) + wb * Math.Cos(Rad(latB)) * Math.Cos(Rad(lonB));
         double y = wa * Math.Cos(Rad(latA)) * Math.Sin(Rad(lonA)) + wb * Math.Cos(Rad(latB)) * Math.Sin(Rad(lonB));
