@@ -4,9 +4,9 @@ namespace Sysaro.Sim.Msfs;
 
 /// <summary>
 /// One aircraft state reading. Instantaneous values plus a few locally-tracked
-/// event flags (touchdown; pushback state) filled in by <see cref="SimCollector"/>.
+/// event flags (touchdown; pushback state) filled in by <see cref="SimConnect.MsfsSimConnectSource"/>.
 /// </summary>
-/// <param name="T">Converter-clock ms (NOT a sim clock) — see SimCollector.</param>
+/// <param name="T">Converter-clock ms (NOT a sim clock) — see MsfsSimConnectSource.</param>
 /// <param name="Title">Aircraft family / variant title.</param>
 /// <param name="AtcType">ATC TYPE string ("AIRLINER" etc.). Filter only, not on the wire.</param>
 /// <param name="AtcModel">ATC MODEL string ("A20N" etc.). Filter only.</param>

@@ -8,7 +8,7 @@ namespace Sysaro.Protocol.Sim;
 /// </summary>
 public sealed class PositionSamplingPlan
 {
-    // derived from LBT-WASM-B: first telemetry frame ALWAYS queues; then a
+    // The first telemetry frame ALWAYS queues; then a
     // frame queues only when the adaptive interval since the last queue has
     // elapsed. Regime (host-side): on ground > 40 kt → 1000 ms; on ground
     // otherwise → 5000 ms; airborne below 2500 ft AGL → 1000 ms;

@@ -7,9 +7,8 @@ namespace Sysaro.Protocol.Sim;
 /// field EXCEPT T, OnGround and GroundSpeedKt is nullable to mirror the
 /// real Lua host, where any single read can fail and ships null. This is
 /// the unit-testable seam between the pure policy (<see
-/// cref="PositionSamplingPlan"/> / <see cref="FlightPhaseDetector"/> /
-/// <see cref="TouchdownCapture"/> / <see cref="SimSync"/> /
-/// <see cref="SimFastBuffer"/>) and any host (FSUIPC Lua, MSFS WASM):
+/// cref="PositionSamplingPlan"/> / <see cref="FlightEventDetector"/>)
+/// and any host (FSUIPC Lua, MSFS WASM):
 /// a host reads its variables, fills this record, and hands it to the
 /// matching policy — the policies never touch a sim API.
 /// </summary>
@@ -31,9 +30,8 @@ public sealed record SimSnapshot(
     IReadOnlyList<SimFastSample>? FastSamples = null,
     // Numeric/other gauges appended (additive, all-nullable so existing
     // callers are unaffected). Surfaced for SimBridge parity with the FSUIPC
-    // Lua host — do NOT gate EngineRunning/PushbackActive on these (the
-    // LUA-CORRECT lesson: env/capabilities drift must not flip long-proven
-    // behavior).
+    // Lua host — do NOT gate EngineRunning/PushbackActive on these
+    // (env/capabilities drift must not flip long-proven behavior).
     double? GearPct = null,        // gear extension 0–100 %
     double? FlapsPct = null,       // derived flaps handle position 0–100 %
     int?    FlapsIdx = null,       // discrete flap-lever notch index

@@ -2,8 +2,7 @@ namespace Sysaro.Sim.Msfs.SimConnect;
 
 /// <summary>
 /// Open-ended SimConnect variable catalog.
-/// More variables can be added without changing SimState by growing the typed SimSample extension or
-/// the relevant SimStateEvaluator family.
+/// More variables can be added without changing SimState by growing the typed SimSample extension.
 /// </summary>
 public static class MsfsSimConnectVariables
 {
