@@ -35,8 +35,7 @@ public sealed class HoppieClient
                 sb.Append(c);
             }
         }
-        string noAccents = sb.ToString();
-        string cleaned = Regex.Replace(noAccents, @"[^A-Z0-9 .,:;'()/+\-?!=@#%&*\n]", " ");
+        string cleaned = Regex.Replace(sb.ToString(), @"[^A-Z0-9 .,:;'()/+\-?!=@#%&*\n]", " ");
         cleaned = Regex.Replace(cleaned, "[ \\t]+", " ");
         cleaned = Regex.Replace(cleaned, " *\\n *", "\n").Trim();
         return cleaned.Length <= MaxLength ? cleaned : cleaned[..MaxLength];
